@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace RalraTro
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,141 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Threading;
+using System.Windows;
+using System.Windows.Input;
+
+namespace RalraTro
+{
+    public partial class MainWindow : Window
+    {
+        private bool closeCompleted;
+
+        private bool isupdatingfromold;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            try
+            {
+                Process[] p = Process.GetProcessesByName("Illusion");
+                foreach (Process p2 in p)
+                {
+                    p2.Kill();
+                }
+            }
+            catch
+            {
+            }
+            Thread.Sleep(2000);
+            try
+            {
+                if (File.Exists("Illusion.exe"))
+                {
+                    isupdatingfromold = true;
+                    File.Delete("Illusion.exe");
+                }
+            }
+            catch
+            {
+                MessageBox.Show("Illusion is still running, click ok to try again!");
+            }
+            try
+            {
+                DirectoryInfo di = new DirectoryInfo("Illusion");
+                FileInfo[] files = di.GetFiles();
+                foreach (FileInfo file in files)
+                {
+                    file.Delete();
+                }
+                if (Directory.Exists("Illusion"))
+                {
+                    Directory.Delete("Illusion");
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private void Window_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            DragMove();
+        }
+
+        private void ProgressBar_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (isupdatingfromold)
+            {
+                Thread thread = new Thread((ThreadStart)delegate
+                {
+                    WebClient webClient2 = new WebClient();
+                    webClient2.DownloadProgressChanged += bruh_DownloadProgressChanged;
+                    webClient2.DownloadFileCompleted += bruh_DownloadFileCompleted;
+                    webClient2.DownloadFileAsync(new Uri("https://updates.example/latest/Illusion.exe"), "Illusion.exe");
+                });
+                thread.Start();
+            }
+            else
+            {
+                Directory.CreateDirectory("Illusion");
+                Thread thread2 = new Thread((ThreadStart)delegate
+                {
+                    WebClient webClient = new WebClient();
+                    webClient.DownloadProgressChanged += bruh_DownloadProgressChanged;
+                    webClient.DownloadFileCompleted += bruh_DownloadFileCompleted;
+                    webClient.DownloadFileAsync(new Uri("https://updates.example/latest/Illusion.exe"), "Illusion\\Illusion.exe");
+                });
+                thread2.Start();
+            }
+        }
+
+        private void bruh_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+        {
+            Dispatcher.Invoke((Action)delegate
+            {
+                double value = double.Parse(e.BytesReceived.ToString());
+                double value2 = double.Parse(e.TotalBytesToReceive.ToString());
+                double num = value / value2 * 100.0;
+                prog.Content = "Downloaded " + e.BytesReceived.ToString() + " of " + e.TotalBytesToReceive.ToString();
+                bar.Value = int.Parse(Math.Truncate(num).ToString());
+            });
+        }
+
+        private void bruh_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
+        {
+            Dispatcher.Invoke((Action)delegate
+            {
+                title.Content = "Illusion Downloaded!";
+                if (isupdatingfromold)
+                {
+                    Process.Start("Illusion.exe");
+                }
+                else
+                {
+                    Directory.SetCurrentDirectory("Illusion");
+                    Process.Start("Illusion.exe");
+                }
+                Environment.Exit(0);
+            });
+        }
+
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            if (!closeCompleted)
+            {
+                FormFadeOut.Begin();
+                e.Cancel = true;
+            }
+        }
+
+        private void CloseWindow(object sender, EventArgs e)
+        {
+            closeCompleted = true;
+            Environment.Exit(0);
+        }
+    }
+}
