@@ -6,6 +6,7 @@ using System.Net;
 using System.Threading;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Media.Animation;
 
 namespace RalraTro
 {
@@ -127,7 +128,7 @@ namespace RalraTro
         {
             if (!closeCompleted)
             {
-                FormFadeOut.Begin();
+                ((Storyboard)FindResource("FormFadeOut")).Begin(this);
                 e.Cancel = true;
             }
         }
