@@ -102,7 +102,10 @@ namespace RalraTro
                 double value2 = double.Parse(e.TotalBytesToReceive.ToString());
                 double num = value / value2 * 100.0;
                 prog.Content = "Downloaded " + e.BytesReceived.ToString() + " of " + e.TotalBytesToReceive.ToString();
-                bar.Value = int.Parse(Math.Truncate(num).ToString());
+                if (value2 > 0)
+                {
+                    bar.Value = int.Parse(Math.Truncate(num).ToString());
+                }
             });
         }
 
@@ -110,6 +113,12 @@ namespace RalraTro
         {
             Dispatcher.Invoke((Action)delegate
             {
+                if (e.Error != null)
+                {
+                    title.Content = "Download failed!";
+                    MessageBox.Show("Illusion could not be downloaded: " + e.Error.Message);
+                    Environment.Exit(1);
+                }
                 title.Content = "Illusion Downloaded!";
                 if (isupdatingfromold)
                 {
