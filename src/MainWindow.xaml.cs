@@ -74,8 +74,8 @@ namespace RalraTro
                 Thread thread = new Thread((ThreadStart)delegate
                 {
                     WebClient webClient2 = new WebClient();
-                    webClient2.DownloadProgressChanged += bruh_DownloadProgressChanged;
-                    webClient2.DownloadFileCompleted += bruh_DownloadFileCompleted;
+                    webClient2.DownloadProgressChanged += webClient_DownloadProgressChanged;
+                    webClient2.DownloadFileCompleted += webClient_DownloadFileCompleted;
                     webClient2.DownloadFileAsync(new Uri("https://updates.example/latest/Illusion.exe"), "Illusion.exe");
                 });
                 thread.Start();
@@ -86,15 +86,15 @@ namespace RalraTro
                 Thread thread2 = new Thread((ThreadStart)delegate
                 {
                     WebClient webClient = new WebClient();
-                    webClient.DownloadProgressChanged += bruh_DownloadProgressChanged;
-                    webClient.DownloadFileCompleted += bruh_DownloadFileCompleted;
+                    webClient.DownloadProgressChanged += webClient_DownloadProgressChanged;
+                    webClient.DownloadFileCompleted += webClient_DownloadFileCompleted;
                     webClient.DownloadFileAsync(new Uri("https://updates.example/latest/Illusion.exe"), "Illusion\\Illusion.exe");
                 });
                 thread2.Start();
             }
         }
 
-        private void bruh_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+        private void webClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             Dispatcher.Invoke((Action)delegate
             {
@@ -109,7 +109,7 @@ namespace RalraTro
             });
         }
 
-        private void bruh_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
+        private void webClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
             Dispatcher.Invoke((Action)delegate
             {
