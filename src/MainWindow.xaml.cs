@@ -22,10 +22,10 @@ namespace RalraTro
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             try
             {
-                Process[] p = Process.GetProcessesByName("Illusion");
-                foreach (Process p2 in p)
+                Process[] processes = Process.GetProcessesByName("Illusion");
+                foreach (Process process in processes)
                 {
-                    p2.Kill();
+                    process.Kill();
                 }
             }
             catch
@@ -73,24 +73,24 @@ namespace RalraTro
             {
                 Thread thread = new Thread((ThreadStart)delegate
                 {
-                    WebClient webClient2 = new WebClient();
-                    webClient2.DownloadProgressChanged += webClient_DownloadProgressChanged;
-                    webClient2.DownloadFileCompleted += webClient_DownloadFileCompleted;
-                    webClient2.DownloadFileAsync(new Uri("https://updates.example/latest/Illusion.exe"), "Illusion.exe");
+                    WebClient webClient = new WebClient();
+                    webClient.DownloadProgressChanged += webClient_DownloadProgressChanged;
+                    webClient.DownloadFileCompleted += webClient_DownloadFileCompleted;
+                    webClient.DownloadFileAsync(new Uri("https://updates.example/latest/Illusion.exe"), "Illusion.exe");
                 });
                 thread.Start();
             }
             else
             {
                 Directory.CreateDirectory("Illusion");
-                Thread thread2 = new Thread((ThreadStart)delegate
+                Thread thread = new Thread((ThreadStart)delegate
                 {
                     WebClient webClient = new WebClient();
                     webClient.DownloadProgressChanged += webClient_DownloadProgressChanged;
                     webClient.DownloadFileCompleted += webClient_DownloadFileCompleted;
                     webClient.DownloadFileAsync(new Uri("https://updates.example/latest/Illusion.exe"), "Illusion\\Illusion.exe");
                 });
-                thread2.Start();
+                thread.Start();
             }
         }
 
@@ -98,13 +98,13 @@ namespace RalraTro
         {
             Dispatcher.Invoke((Action)delegate
             {
-                double value = double.Parse(e.BytesReceived.ToString());
-                double value2 = double.Parse(e.TotalBytesToReceive.ToString());
-                double num = value / value2 * 100.0;
+                double received = double.Parse(e.BytesReceived.ToString());
+                double total = double.Parse(e.TotalBytesToReceive.ToString());
+                double percent = received / total * 100.0;
                 prog.Content = "Downloaded " + e.BytesReceived.ToString() + " of " + e.TotalBytesToReceive.ToString();
-                if (value2 > 0)
+                if (total > 0)
                 {
-                    bar.Value = int.Parse(Math.Truncate(num).ToString());
+                    bar.Value = int.Parse(Math.Truncate(percent).ToString());
                 }
             });
         }
