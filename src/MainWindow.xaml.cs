@@ -96,22 +96,22 @@ namespace RalraTro
 
         private void webClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            Dispatcher.Invoke((Action)delegate
+            Dispatcher.Invoke(delegate
             {
-                double received = double.Parse(e.BytesReceived.ToString());
-                double total = double.Parse(e.TotalBytesToReceive.ToString());
+                double received = e.BytesReceived;
+                double total = e.TotalBytesToReceive;
                 double percent = received / total * 100.0;
-                prog.Content = "Downloaded " + e.BytesReceived.ToString() + " of " + e.TotalBytesToReceive.ToString();
+                prog.Content = "Downloaded " + e.BytesReceived + " of " + e.TotalBytesToReceive;
                 if (total > 0)
                 {
-                    bar.Value = int.Parse(Math.Truncate(percent).ToString());
+                    bar.Value = Math.Truncate(percent);
                 }
             });
         }
 
         private void webClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            Dispatcher.Invoke((Action)delegate
+            Dispatcher.Invoke(delegate
             {
                 if (e.Error != null)
                 {
